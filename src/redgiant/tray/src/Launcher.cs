@@ -180,7 +180,8 @@ internal sealed class Launcher : ApplicationContext {
         };
         engine.Exited += delegate(object s, EventArgs e) {
             // Only a failure before the server was up is worth reporting.
-            if (url == null)
+            // An engine that Restart or Quit stopped is no failure.
+            if (url == null && s == engine)
                 Ui(delegate { ShowFailure(""); });
         };
         engine.Start();
@@ -231,8 +232,8 @@ internal sealed class Launcher : ApplicationContext {
     }
 
     private void StopEngine() {
-        try { if (engine != null && !engine.HasExited) engine.Kill(); } catch (Exception) { }
-        engine = null;
+        Process old = engine; engine = null;
+        try { if (old != null && !old.HasExited) old.Kill(); } catch (Exception) { }
     }
 
     // Quitting the tray application shuts the whole environment off: the
@@ -268,6 +269,7 @@ internal sealed class Launcher : ApplicationContext {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             var l = new Launcher(background);
+            if (!l.tray.Visible) return; // not installed: it has quit already
             ListenForSignals(l);
             Application.Run(l);
         }
