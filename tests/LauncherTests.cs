@@ -153,9 +153,9 @@ public sealed class LauncherTests : IDisposable {
     public void Job3_FailShowsTheReasonAndTheLastOfTheLog() {
         Start(false, "printf 'x%.0s' $(seq 1300); echo\nsleep 0.3\necho oops >&2\nsleep 0.3\n" +
             "echo TOKEN=secret\necho 'FAIL disk full'\nexec sleep 60");
-        string text = Box();
-        Assert.StartsWith(Failed + "disk full\n", text);
-        string tail = text.Substring((Failed + "disk full\n").Length);
+        string text = Box(), head = Failed + "disk full\n";
+        Assert.StartsWith(head, text);
+        string tail = text.Substring(head.Length);
         Assert.Equal(1200, tail.Length);
         Assert.Contains("oops\n", tail);
         Assert.EndsWith("\nTOKEN=…\nFAIL disk full\n", tail);
