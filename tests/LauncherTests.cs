@@ -213,25 +213,29 @@ public sealed class LauncherTests : IDisposable {
 
     [Fact]
     public void Job6_BackgroundStartShowsNoSplash() {
-        Start(true, "echo TOKEN=t\necho READY\nexec sleep 60");
+        Start(true, "sleep 1\necho TOKEN=t\necho READY\nexec sleep 60");
+        Assert.False(Field<Form>("splash").Visible);
         Until(() => Field<NotifyIcon>("tray").Text == "RedGiant is running");
-        Assert.False(Field<Form>("splash").IsHandleCreated);
         // No PORT line came: the default port.
         Assert.Equal("http://localhost:7600/#token=t", Field<string>("url"));
     }
 
     [Fact]
     public void Job7_ASecondStartOpensTheFirstUnlessInBackground() {
-        Start(false, "exec sleep 60");
+        // The first one started in the background: no splash shown before.
+        Start(true, "exec sleep 60");
         L.GetMethod("ListenForSignals", Any).Invoke(null, new[] { launcher });
         Form splash = Field<Form>("splash");
-        OnUi(splash.Hide);
+        bool? shownOnUi = null;
+        splash.VisibleChanged += delegate { shownOnUi = !ui.InvokeRequired; };
         using (var mutex = new Mutex(true, "RedGiant.Launcher")) {
             Assert.True(RunMain("--background").Join(5000));
             Thread.Sleep(500);
             Assert.False(splash.Visible);
             Assert.True(RunMain().Join(5000));
             Until(() => splash.Visible);
+            Until(() => shownOnUi != null);
+            Assert.True(shownOnUi.Value, "the splash was shown off the UI thread");
             mutex.ReleaseMutex();
         }
     }

@@ -113,6 +113,8 @@ internal sealed class Launcher : ApplicationContext {
             Quit();
             return;
         }
+        // Ui() hands work to the splash's thread, so it needs a handle even unshown.
+        IntPtr handle = splash.Handle;
         if (!background) splash.Show();
         StartEngine();
     }
