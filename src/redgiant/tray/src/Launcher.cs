@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Text;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Resources;
 
 internal static class Texts {
     // English-speaking users (and any language we do not translate) get the
@@ -66,7 +65,7 @@ internal sealed class Launcher : ApplicationContext {
 
     public Launcher(bool background) {
         this.background = background;
-        Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         // Calm: dark colours, generous spacing, and the executable's own icon.
         splash = new Form {
