@@ -137,7 +137,7 @@ internal sealed class Launcher : ApplicationContext {
     // size comes from the subsequent lines.
 
     private static string Mb(long bytes) {
-        double v = (double)bytes / 1048576.0;
+        double v = bytes / 1048576.0;
         return v.ToString(bytes < 10L * 1048576 ? "0.0" : "0", CultureInfo.CurrentCulture) + " MB";
     }
 
@@ -204,7 +204,7 @@ internal sealed class Launcher : ApplicationContext {
             double span = (now - first.Key).TotalSeconds;
             if (span >= 1.5 && got > first.Value) {
                 double bps = (got - first.Value) / span;
-                speed = ((double)bps / 1048576.0).ToString(bps < 1048576 ? "0.00" : "0.0",
+                speed = (bps / 1048576.0).ToString(bps < 1048576 ? "0.00" : "0.0",
                           CultureInfo.CurrentCulture) + " MB/s";
                 eta = got < total ? Texts.Left((total - got) / bps) : "";
             }
