@@ -127,7 +127,7 @@ public sealed class LauncherTests : IDisposable {
     static string Left(double seconds) { return (string)T.GetMethod("Left").Invoke(null, new object[] { seconds }); }
 
     [Fact]
-    public void Job1_StepsAndProgressShowOnTheSplash() {
+    public void StepsAndProgressShowOnTheSplash() {
         // Lines with an unknown or missing size are skipped.
         Start(false, "echo 'STEP Fetching the image'\necho 'PROGRESS 0 0 image'\necho 'PROGRESS 7'\n" +
             "echo 'PROGRESS 1048576 10485760 image'\nsleep 2\necho 'PROGRESS 5242880 10485760 image'\nexec sleep 60");
@@ -140,7 +140,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job2_ReadyHidesTheSplashAndHandsOnTheAddress() {
+    public void ReadyHidesTheSplashAndHandsOnTheAddress() {
         Start(false, "echo PORT=7611\necho TOKEN=abc\necho READY\nexec sleep 60");
         Until(() => Field<NotifyIcon>("tray").Text == "RedGiant is running");
         Assert.Equal("http://localhost:7611/#token=abc", Field<string>("url"));
@@ -150,7 +150,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job3_FailShowsTheReasonAndTheLastOfTheLog() {
+    public void FailShowsTheReasonAndTheLastOfTheLog() {
         Start(false, "printf 'x%.0s' $(seq 1300); echo\nsleep 0.3\necho oops >&2\nsleep 0.3\n" +
             "echo TOKEN=secret\necho 'FAIL disk full'\nexec sleep 60");
         string text = Box(), head = Failed + "disk full\n";
@@ -164,13 +164,13 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job3_EngineEndingBeforeReadyIsAFailure() {
+    public void EngineEndingBeforeReadyIsAFailure() {
         Start(false, "exit 3");
         Assert.StartsWith(Failed + "\n", Box());
     }
 
     [Fact]
-    public void Job4_NotInstalledWarnsAndEnds() {
+    public void NotInstalledWarnsAndEnds() {
         Thread main = RunMain(); // no RedGiant in the distributions folder
         Assert.Equal("RedGiant is not installed correctly on this computer. Install it again with RedGiant-Setup.exe.", Box());
         Assert.True(main.Join(5000), "the program did not end");
@@ -181,7 +181,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job5_TrayMenuOpensRestartsAndQuits() {
+    public void TrayMenuOpensRestartsAndQuits() {
         string runs = Path.Combine(root, "runs"), ready = Path.Combine(root, "ready");
         Start(false, "echo run >> " + runs + "\ntrap 'echo stopped >> " + runs + "; exit' TERM\n" +
             "while [ ! -e " + ready + " ]; do sleep 0.1; done\necho TOKEN=t\necho READY\nsleep 60 & wait");
@@ -212,7 +212,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job6_BackgroundStartShowsNoSplash() {
+    public void BackgroundStartShowsNoSplash() {
         Start(true, "sleep 1\necho TOKEN=t\necho READY\nexec sleep 60");
         Assert.False(Field<Form>("splash").Visible);
         Until(() => Field<NotifyIcon>("tray").Text == "RedGiant is running");
@@ -221,7 +221,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job7_ASecondStartOpensTheFirstUnlessInBackground() {
+    public void ASecondStartOpensTheFirstUnlessInBackground() {
         // The first one started in the background: no splash shown before.
         Start(true, "exec sleep 60");
         L.GetMethod("ListenForSignals", Any).Invoke(null, new[] { launcher });
@@ -249,7 +249,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void Job8_ItalianSystemsGetEveryTextInItalian() {
+    public void ItalianSystemsGetEveryTextInItalian() {
         string[] english = Texts();
         AppDomain domain = AppDomain.CreateDomain("it", null, AppDomain.CurrentDomain.SetupInformation);
         try {
