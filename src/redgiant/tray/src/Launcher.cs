@@ -137,8 +137,7 @@ internal sealed class Launcher : ApplicationContext {
     // size comes from the subsequent lines.
 
     private static string Mb(long bytes) {
-        double v = bytes / 1048576.0;
-        return v.ToString(bytes < 10L * 1048576 ? "0.0" : "0", CultureInfo.CurrentCulture) + " MB";
+        return (bytes / 1048576.0).ToString(bytes < 10L * 1048576 ? "0.0" : "0", CultureInfo.CurrentCulture) + " MB";
     }
 
     private void StartEngine() {
