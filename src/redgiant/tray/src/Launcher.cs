@@ -190,9 +190,9 @@ internal sealed class Launcher : ApplicationContext {
     }
 
     private void Progress(string line) {
-        string[] p = line.Split(' ');
+        string[] parts = line.Split(' ');
         long got, total;
-        if (p.Length < 3 || !long.TryParse(p[1], out got) || !long.TryParse(p[2], out total) || total <= 0)
+        if (parts.Length < 3 || !long.TryParse(parts[1], out got) || !long.TryParse(parts[2], out total) || total <= 0)
             return; // size header unknown as yet: the next line carries it
         DateTime now = DateTime.UtcNow;
         string speed = "", eta = "";
@@ -268,10 +268,10 @@ internal sealed class Launcher : ApplicationContext {
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            var l = new Launcher(background);
-            if (!l.tray.Visible) return; // not installed: it has quit already
-            ListenForSignals(l);
-            Application.Run(l);
+            var launcher = new Launcher(background);
+            if (!launcher.tray.Visible) return; // not installed: it has quit already
+            ListenForSignals(launcher);
+            Application.Run(launcher);
         }
     }
 
@@ -283,9 +283,9 @@ internal sealed class Launcher : ApplicationContext {
                 e.Set();
         } catch (Exception) { }
     }
-    private static void ListenForSignals(Launcher l) {
+    private static void ListenForSignals(Launcher launcher) {
         var e = new EventWaitHandle(false, EventResetMode.AutoReset, "RedGiant.Launcher.Open");
-        var t = new Thread(delegate() { while (true) { e.WaitOne(); l.Ui(delegate() { l.OpenBrowser(); }); } });
+        var t = new Thread(delegate() { while (true) { e.WaitOne(); launcher.Ui(delegate() { launcher.OpenBrowser(); }); } });
         t.IsBackground = true;
         t.Start();
     }
