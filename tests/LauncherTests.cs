@@ -18,8 +18,8 @@ using Xunit;
 public sealed class LauncherTests : IDisposable {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     const string Failed = "RedGiant could not start. Try again; if it happens again, ask for help.\n\nDetails for whoever helps you:\n";
-    static readonly Type L = Type.GetType("Launcher, RedGiant", true);
-    static readonly Type T = Type.GetType("Texts, RedGiant", true);
+    static readonly Type LauncherType = Type.GetType("Launcher, RedGiant", true);
+    static readonly Type TextsType = Type.GetType("Texts, RedGiant", true);
     readonly string root = Path.Combine(Path.GetTempPath(), "redgiant-" + Guid.NewGuid().ToString("N"));
     // Mono posts a quit to the thread that first used the display: every
     // launcher runs on that one thread, one after the other.
@@ -55,7 +55,7 @@ public sealed class LauncherTests : IDisposable {
     public void Dispose() {
         foreach (Form box in Boxes()) Dismiss(box);
         if (ended != null && !ended.WaitOne(0)) {
-            OnUi(() => L.GetMethod("Quit", Any).Invoke(launcher, null));
+            OnUi(() => LauncherType.GetMethod("Quit", Any).Invoke(launcher, null));
             ended.WaitOne(10000);
         }
         Directory.Delete(root, true);
@@ -75,7 +75,7 @@ public sealed class LauncherTests : IDisposable {
         var started = new ManualResetEvent(false);
         ended = new ManualResetEvent(false);
         uiWork.Add(() => {
-            launcher = Activator.CreateInstance(L, Any, null, new object[] { background }, null);
+            launcher = Activator.CreateInstance(LauncherType, Any, null, new object[] { background }, null);
             started.Set();
             Application.Run((ApplicationContext)launcher);
             ended.Set();
@@ -84,13 +84,13 @@ public sealed class LauncherTests : IDisposable {
     }
 
     static Thread RunMain(params string[] args) {
-        var main = new Thread(() => L.GetMethod("Main", Any).Invoke(null, new object[] { args })) { IsBackground = true };
+        var main = new Thread(() => LauncherType.GetMethod("Main", Any).Invoke(null, new object[] { args })) { IsBackground = true };
         main.SetApartmentState(ApartmentState.STA);
         main.Start();
         return main;
     }
 
-    X Field<X>(string name) { return (X)L.GetField(name, Any).GetValue(launcher); }
+    T Field<T>(string name) { return (T)LauncherType.GetField(name, Any).GetValue(launcher); }
     void OnUi(Action a) { ui.Invoke(a); }
     void Click(string item) {
         OnUi(() => Field<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>()
@@ -124,7 +124,7 @@ public sealed class LauncherTests : IDisposable {
         Until(() => !box.IsHandleCreated);
     }
 
-    static string Left(double seconds) { return (string)T.GetMethod("Left").Invoke(null, new object[] { seconds }); }
+    static string Left(double seconds) { return (string)TextsType.GetMethod("Left").Invoke(null, new object[] { seconds }); }
 
     [Fact]
     public void StepsAndProgressShowOnTheSplash() {
@@ -224,7 +224,7 @@ public sealed class LauncherTests : IDisposable {
     public void ASecondStartOpensTheFirstUnlessInBackground() {
         // The first one started in the background: no splash shown before.
         Start(true, "exec sleep 60");
-        L.GetMethod("ListenForSignals", Any).Invoke(null, new[] { launcher });
+        LauncherType.GetMethod("ListenForSignals", Any).Invoke(null, new[] { launcher });
         Form splash = Field<Form>("splash");
         bool? shownOnUi = null;
         splash.VisibleChanged += delegate { shownOnUi = !ui.InvokeRequired; };
@@ -266,7 +266,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     static string[] Texts() {
-        return T.GetProperties().Select(p => (string)p.GetValue(null))
+        return TextsType.GetProperties().Select(p => (string)p.GetValue(null))
             .Concat(new[] { Left(30), Left(180), Left(7500) }).ToArray();
     }
     static void Italian() {
