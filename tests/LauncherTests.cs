@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -69,6 +70,9 @@ public sealed class LauncherTests : IDisposable {
         Process.Start("chmod", "+x " + bin + "/redgiant-wsl").WaitForExit();
     }
 
+    // A shell line that waits until the test has made the file.
+    static string WaitFor(string file) { return "while [ ! -e " + file + " ]; do sleep 0.1; done\n"; }
+
     // The launcher on the UI thread, run as Main runs it.
     void Start(bool background, string script) {
         Engine(script);
@@ -129,9 +133,13 @@ public sealed class LauncherTests : IDisposable {
     [Fact]
     public void StepsAndProgressShowOnTheSplash() {
         // Lines with an unknown or missing size are skipped.
+        string go = Path.Combine(root, "go");
         Start(false, "echo 'STEP Fetching the image'\necho 'PROGRESS 0 0 image'\necho 'PROGRESS 7'\n" +
-            "echo 'PROGRESS 1048576 10485760 image'\nsleep 2\necho 'PROGRESS 5242880 10485760 image'\nexec sleep 60");
+            "echo 'PROGRESS 1048576 10485760 image'\n" + WaitFor(go) + "sleep 2\necho 'PROGRESS 5242880 10485760 image'\nexec sleep 60");
         Label detail = Field<Label>("detail");
+        // Speed is timed from when a line is read, which Mono may do late.
+        Until(() => detail.Text == "Downloaded 1.0 MB of 10 MB");
+        File.WriteAllText(go, "");
         Until(() => detail.Text.StartsWith("Downloaded 5.0 MB of 10 MB · "));
         Assert.EndsWith(" MB/s · less than a minute left", detail.Text);
         Assert.Equal("Fetching the image", Field<Label>("status").Text);
@@ -151,14 +159,18 @@ public sealed class LauncherTests : IDisposable {
 
     [Fact]
     public void FailShowsTheReasonAndTheLastOfTheLog() {
-        Start(false, "printf 'x%.0s' $(seq 1300); echo\nsleep 0.3\necho oops >&2\nsleep 0.3\n" +
-            "echo TOKEN=secret\necho 'FAIL disk full'\nexec sleep 60");
+        string go = Path.Combine(root, "go");
+        Start(false, "{ printf 'x%.0s' $(seq 1300); echo; echo oops; } >&2\n" +
+            WaitFor(go) + "echo TOKEN=secret\necho 'FAIL disk full'\nexec sleep 60");
+        // Mono may read stderr late: the engine goes on once it is in the log.
+        StringBuilder log = Field<StringBuilder>("log");
+        Until(() => { lock (log) return log.ToString().Contains("oops"); });
+        File.WriteAllText(go, "");
         string text = Box(), head = Failed + "disk full\n";
         Assert.StartsWith(head, text);
         string tail = text.Substring(head.Length);
         Assert.Equal(1200, tail.Length);
-        Assert.Contains("oops\n", tail);
-        Assert.EndsWith("\nTOKEN=…\nFAIL disk full\n", tail);
+        Assert.EndsWith("\noops\nTOKEN=…\nFAIL disk full\n", tail);
         Assert.DoesNotContain("secret", text);
         Assert.False(Field<Form>("splash").Visible);
     }
@@ -184,7 +196,7 @@ public sealed class LauncherTests : IDisposable {
     public void TrayMenuOpensRestartsAndQuits() {
         string runs = Path.Combine(root, "runs"), ready = Path.Combine(root, "ready");
         Start(false, "echo run >> " + runs + "\ntrap 'echo stopped >> " + runs + "; exit' TERM\n" +
-            "while [ ! -e " + ready + " ]; do sleep 0.1; done\necho TOKEN=t\necho READY\nsleep 60 & wait");
+            WaitFor(ready) + "echo TOKEN=t\necho READY\nsleep 60 & wait");
         Form splash = Field<Form>("splash");
         OnUi(splash.Close);
         Assert.False(splash.Visible);
